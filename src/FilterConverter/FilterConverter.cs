@@ -367,9 +367,7 @@ namespace FilterConverter
 
 					for( int j=0; j< ExtHeaderList.Count; j++ )
 					{
-						string val = ExtHeaderList[j].ToString();
-
-						textWriter.WriteElementString("Header", val);
+						textWriter.WriteElementString("Header", ExtHeaderList[j].ToString());
 						textWriter.Flush();
 					}
 
